@@ -1,6 +1,5 @@
 using MahApps.Metro;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using NLog;
 using BELNOLIN.Common;
 using System;
