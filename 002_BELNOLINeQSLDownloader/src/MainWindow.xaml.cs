@@ -34,6 +34,7 @@ namespace BELNOLIN.eQSLDownloader
             Console.WriteLine("eQSL downloader started.");
             connector = new eQSLConnector();
             DataContext = connector;
+            edtPassword.Password = connector.Password;
             dtpEarliestQSO.SelectedDate = DateTime.Now;
             // A LastDownload older than now minus 2000 years, such as DateTime.MinValue, counts as
             // never downloaded, so Received since is preset only after a real download.
@@ -54,6 +55,7 @@ namespace BELNOLIN.eQSLDownloader
                 Window satinPlan = new frmSettings(connector);
                 satinPlan.Owner = this;
                 satinPlan.ShowDialog();
+                edtPassword.Password = connector.Password;
             }
         }
 
@@ -132,6 +134,12 @@ namespace BELNOLIN.eQSLDownloader
             Window satinPlan = new frmSettings(connector);
             satinPlan.Owner = this;
             satinPlan.ShowDialog();
+            edtPassword.Password = connector.Password;
+        }
+
+        private void edtPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            connector.Password = edtPassword.Password;
         }
 
 

@@ -191,13 +191,10 @@ namespace BELNOLIN.eQSLDownloader
                     {
                         Console.WriteLine("Waiting for 10 seconds until next Download...");
                         logger.Trace("10 seconds delay.");
-                        
+                        await Task.Delay(TimeSpan.FromSeconds(10));
                     }
                     qso.STATUS = QSO.enmStatus.OK;
                 }
-                // The wait runs once for every record in the collection, selected or not. With 30
-                // records in the list, the loop takes at least 300 seconds.
-                await Task.Delay(TimeSpan.FromSeconds(10));
             }
             connection.Close();
             logger.Trace("<DownloadQSLs> Downloaded {0} eQSL's", counter);

@@ -16,6 +16,12 @@ namespace BELNOLIN.eQSLDownloader
             InitializeComponent();
             this.connector = connector;
             DataContext = connector;
+            edtPassword.Password = connector.Password;
+        }
+
+        private void edtPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            connector.Password = edtPassword.Password;
         }
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
