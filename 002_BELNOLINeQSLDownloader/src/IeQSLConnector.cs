@@ -8,6 +8,6 @@ namespace BELNOLIN.eQSLDownloader
               bool? confirmedOnly = null, bool? unconfirmedOnly = null, bool? archiveOnly = null, bool? inboxOnly = null,
               bool? hamOnly = null);
 
-        Task GeteQSL(string call, string band, string mode, string dateYYYYMMDD, string timeHHMMSS, int count, int totalCount);
+        Task<bool> GeteQSL(string call, string band, string mode, string dateYYYYMMDD, string timeHHMMSS, int count, int totalCount);
     }
 }

@@ -17,9 +17,9 @@ namespace BELNOLIN.eQSLDownloader
     {
         public static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
-        [DllImport("shell32.dll")]
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern void SHChangeNotify(
-            uint wEventId, uint uFlags, nint dwItem1, nint dwItem2);
+            uint wEventId, uint uFlags, string dwItem1, nint dwItem2);
 
         /// <summary>
         /// Number of NEW records found by the last GetADIF call.
@@ -146,10 +146,10 @@ namespace BELNOLIN.eQSLDownloader
         public async void DownloadQSLs()
         {
             logger.Trace("<DownloadQSLs> Enter DownloadQSLs procedure.");
-            var connection = new SqliteConnection(@"Data Source=" + databasePath + dbName);
+            using var connection = new SqliteConnection(@"Data Source=" + databasePath + dbName);
             connection.Open();
 
-            var cmd2 = new SqliteCommand();
+            using var cmd2 = new SqliteCommand();
             cmd2.Connection = connection;
             cmd2.ExecuteNonQuery();
 
@@ -168,36 +168,40 @@ namespace BELNOLIN.eQSLDownloader
                     qso.STATUS = QSO.enmStatus.DOWNLOADING;
                     logger.Trace("<DownloadQSLs> Calling GeteQSL Procedure. Parameters: CALL -> {0}, BAND -> {1}, MODE -> {2}, QSO_DATE -> {3}, TIME_ON -> {4}",
                         qso.CALL, qso.BAND, qso.MODE, qso.DATE, qso.TIME);
-                    Console.WriteLine("Fetching QSL {0} of {1} ({2}]", counter, QSOCollection.Count.ToString(), qso.CALL);
+                    Console.WriteLine("Fetching QSL {0} of {1} ({2}]", counter, totalCounter, qso.CALL);
 
-                    GeteQSL(qso.CALL, qso.BAND, qso.MODE, qso.DATE, qso.TIME, counter, totalCounter);
-                    cmd2.CommandText = @"INSERT INTO eQSLDownloader (CALL, DATE, TIME, MODE, BAND, RST, QSLMESSAGE, DOWNLOAD_TIME) VALUES (@CALL, @DATE, @TIME, @MODE, @BAND, @RST, @QSLMESSAGE, @DOWNLOADTIME)";
-                    cmd2.Parameters.AddWithValue("@CALL", qso.CALL);
-                    cmd2.Parameters.AddWithValue("@DATE", qso.DATE);
-                    cmd2.Parameters.AddWithValue("@TIME", qso.TIME);
-                    cmd2.Parameters.AddWithValue("@MODE", qso.MODE);
-                    cmd2.Parameters.AddWithValue("@BAND", qso.BAND);
-                    cmd2.Parameters.AddWithValue("@RST", qso.RST);
-                    // A null parameter value is not accepted by the provider, so a missing message
-                    // is stored as DBNull.
-                    cmd2.Parameters.AddWithValue("@QSLMESSAGE", (object)qso.QSLMESSAGE ?? DBNull.Value);
-                    // Stored as text in the current culture's format. ParseADIFToList reads it
-                    // back only as a string for display.
-                    cmd2.Parameters.AddWithValue("@DOWNLOADTIME", DateTime.Now.ToString());
-                    cmd2.ExecuteNonQuery();
+                    // Only a card that was saved is recorded as downloaded and marked OK.
+                    bool downloaded = await GeteQSL(qso.CALL, qso.BAND, qso.MODE, qso.DATE, qso.TIME, counter, totalCounter);
+                    if (downloaded)
+                    {
+                        cmd2.CommandText = @"INSERT INTO eQSLDownloader (CALL, DATE, TIME, MODE, BAND, RST, QSLMESSAGE, DOWNLOAD_TIME) VALUES (@CALL, @DATE, @TIME, @MODE, @BAND, @RST, @QSLMESSAGE, @DOWNLOADTIME)";
+                        cmd2.Parameters.AddWithValue("@CALL", qso.CALL);
+                        cmd2.Parameters.AddWithValue("@DATE", qso.DATE);
+                        cmd2.Parameters.AddWithValue("@TIME", qso.TIME);
+                        cmd2.Parameters.AddWithValue("@MODE", qso.MODE);
+                        cmd2.Parameters.AddWithValue("@BAND", qso.BAND);
+                        cmd2.Parameters.AddWithValue("@RST", qso.RST);
+                        // A null parameter value is not accepted by the provider, so a missing message
+                        // is stored as DBNull.
+                        cmd2.Parameters.AddWithValue("@QSLMESSAGE", (object)qso.QSLMESSAGE ?? DBNull.Value);
+                        // Stored as text in the current culture's format. ParseADIFToList reads it
+                        // back only as a string for display.
+                        cmd2.Parameters.AddWithValue("@DOWNLOADTIME", DateTime.Now.ToString());
+                        cmd2.ExecuteNonQuery();
+                    }
 
                     counter++;
-                    if (counter != QSOCollection.Count(q => qso.SELECTED))
+                    if (counter <= QSOCollection.Count(q => q.SELECTED))
                     {
                         Console.WriteLine("Waiting for 10 seconds until next Download...");
                         logger.Trace("10 seconds delay.");
                         await Task.Delay(TimeSpan.FromSeconds(10));
                     }
-                    qso.STATUS = QSO.enmStatus.OK;
+                    qso.STATUS = downloaded ? QSO.enmStatus.OK : QSO.enmStatus.NEW;
                 }
             }
             connection.Close();
-            logger.Trace("<DownloadQSLs> Downloaded {0} eQSL's", counter);
+            logger.Trace("<DownloadQSLs> Downloaded {0} eQSL's", counter - 1);
             // The same moment is persisted so the parameterless constructor restores it at the
             // next start.
             LastDownload = DateTime.Now;
@@ -397,7 +401,7 @@ namespace BELNOLIN.eQSLDownloader
             return @"https://www.eqsl.cc/qslcard/GeteQSL.cfm?" + query;
         }
 
-        public async Task GeteQSL(string call, string band, string mode, string dateYYYYMMDD, string timeHHMMSS, int count, int totalCount)
+        public async Task<bool> GeteQSL(string call, string band, string mode, string dateYYYYMMDD, string timeHHMMSS, int count, int totalCount)
         {
             // -- validation & parsing --
             var formats = new[] { "yyyyMMdd", "yyyy.MM.dd" };
@@ -406,7 +410,7 @@ namespace BELNOLIN.eQSLDownloader
             if (!DateTime.TryParseExact(dateYYYYMMDD, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsedDate))
             {
                 logger.Error("Invalid date format (expected YYYYMMDD or YYYY.MM.DD): {0}", dateYYYYMMDD);
-                return;
+                return false;
             }
 
             var year = parsedDate.Year.ToString("0000");
@@ -417,7 +421,7 @@ namespace BELNOLIN.eQSLDownloader
             if (!DateTime.TryParseExact(timeHHMMSS, timeFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsedTime))
             {
                 logger.Error("Invalid time format (expected HHMM, HHMMSS, HH:MM, or HH:MM:SS): {0}", timeHHMMSS);
-                return;
+                return false;
             }
 
             // Seconds are dropped. "143015" yields hour "14" and minute "30".
@@ -445,7 +449,7 @@ namespace BELNOLIN.eQSLDownloader
             if (resultPartial.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
             {
                 logger.Error("Error retrieving eQSL -> {0}", resultPartial);
-                return;
+                return false;
             }
 
             string fullImageUrl = resultPartial;
@@ -470,7 +474,7 @@ namespace BELNOLIN.eQSLDownloader
             catch (Exception ex)
             {
                 logger.Error("Cannot create download folder '{0}': {1}", DownloadPath, ex.Message);
-                return;
+                return false;
             }
 
             // -- download the image (HTTP GET) --
@@ -489,12 +493,12 @@ namespace BELNOLIN.eQSLDownloader
             catch (TaskCanceledException)
             {
                 logger.Error("Timeout downloading eQSL image -> {0}", fullImageUrl);
-                return;
+                return false;
             }
             catch (Exception ex)
             {
                 logger.Error("HTTP error downloading eQSL image -> {0}. Exception: {1}", fullImageUrl, ex.Message);
-                return;
+                return false;
             }
 
             // -- convert PNG -> JPG using ImageSharp --
@@ -511,24 +515,25 @@ namespace BELNOLIN.eQSLDownloader
             catch (Exception ex)
             {
                 logger.Error("Failed to save eQSL image -> {0}. Exception: {1}", fullPath, ex.Message);
-                return;
+                return false;
             }
 
             try
             {
                 // Notify shell so Windows clears its thumbnail cache for this file
                 const uint SHCNE_UPDATEITEM = 0x00002000;
-                const uint SHCNF_IDLIST = 0x0;
+                const uint SHCNF_PATHW = 0x0005;
                 SHChangeNotify(
                     SHCNE_UPDATEITEM,
-                    SHCNF_IDLIST,
-                    nint.Zero,
+                    SHCNF_PATHW,
+                    fullPath,
                     nint.Zero);
             }
             catch
             {
                 // Do not fail the downloader if notification is unsuccessful
             }
+            return true;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
