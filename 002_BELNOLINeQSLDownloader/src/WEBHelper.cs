@@ -52,7 +52,8 @@ public class WEBHelper
 
         try
         {
-            using var stream = new MemoryStream(
+            // Not disposed here: the bitmap reads from this stream for as long as it lives.
+            var stream = new MemoryStream(
                 await httpClient.GetByteArrayAsync(imageUrl));
 
             var bmp = new Bitmap(stream);
@@ -300,7 +301,12 @@ public class WEBHelper
 
     public static Bitmap DownloadeQSLFile(string url)
     {
-        return new Bitmap(WebRequest.Create(url).GetResponse().GetResponseStream());
+        using var response = WebRequest.Create(url).GetResponse();
+        // The bitmap reads from its stream for as long as it lives, so it gets a copy that stays
+        // open after the response is closed.
+        var stream = new MemoryStream();
+        response.GetResponseStream().CopyTo(stream);
+        return new Bitmap(stream);
     }
 
 
