@@ -69,7 +69,8 @@ namespace BELNOLIN.eQSLDownloader
             MODE = mode;
             RST = rst;
             QSLMESSAGE = message;
-            SELECTED = true;
+            SELECTED = selected;
+            STATUS = enmStatus.WAITING;
         }
 
         public string CALL { get; set; }

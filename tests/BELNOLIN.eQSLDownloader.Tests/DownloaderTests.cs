@@ -67,6 +67,10 @@ public class DownloaderTests
         Assert.Equal("Tnx for the QSO", qso.QSLMESSAGE);
         Assert.True(qso.SELECTED);
         Assert.Equal(QSO.enmStatus.WAITING, qso.STATUS);
+
+        var unselected = new QSO("X1Y/P", "20240305", "1430", "20M", "FT8", "-10", "Tnx for the QSO", false, "");
+        Assert.False(unselected.SELECTED);
+        Assert.Equal(QSO.enmStatus.WAITING, unselected.STATUS);
     }
 
     [Theory]
