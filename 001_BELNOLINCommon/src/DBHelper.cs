@@ -35,7 +35,7 @@ namespace BELNOLIN.Common
             }
             catch (Exception ex)
             {
-                logger.Error("<CheckDatabase> Error occured: {0}", ex.InnerException);
+                logger.Error("<CheckDatabase> Error occured: {0}", ex);
             }
         }
 
@@ -73,7 +73,7 @@ namespace BELNOLIN.Common
             }
             catch (Exception ex)
             {
-                logger.Error("<TableExists> Error occured: {0}", ex.InnerException);
+                logger.Error("<TableExists> Error occured: {0}", ex);
                 return false;
             }
         }
@@ -92,7 +92,7 @@ namespace BELNOLIN.Common
             }
             catch (Exception ex)
             {
-                logger.Error("<CreateTable> Error occured: {0}", ex.InnerException);
+                logger.Error("<CreateTable> Error occured: {0}", ex);
             }
         }
     }

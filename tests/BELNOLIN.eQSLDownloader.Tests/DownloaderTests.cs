@@ -7,7 +7,7 @@ namespace BELNOLIN.eQSLDownloader.Tests;
 public class DownloaderTests
 {
     [Fact]
-    public void CheckDatabase_CreatesTheConnectorsTable_AndKeepsItsRowsOnTheNextCheck()
+    public void CheckDatabase_CreatesTheConnectorsTable_KeepsItsRowsOnTheNextCheck_AndLogsWhyItCannot()
     {
         var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         var folder = Path.Combine(root, "db");
@@ -35,6 +35,11 @@ public class DownloaderTests
             new SqliteCommand("INSERT INTO eQSLDownloader (CALL) VALUES ('X1Y')", db).ExecuteNonQuery();
             DBHelper.CheckDatabase(folder, schema);
             Assert.Equal(1L, new SqliteCommand("SELECT COUNT(*) FROM eQSLDownloader", db).ExecuteScalar());
+
+            var log = new NLog.Targets.MemoryTarget { Layout = "${message}" };
+            NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(log);
+            DBHelper.CheckDatabase(Path.Combine(root, "no such folder", "db"), schema);
+            Assert.Contains(log.Logs, l => l.StartsWith("<CheckDatabase>") && l.Contains("unable to open database file"));
         }
         finally
         {
