@@ -65,7 +65,9 @@ namespace BELNOLIN.Common
                     }
                 }
 
-                if (version != online.CurrentVersion)
+                // Only a newer version on the server counts; a reply without a version is not one.
+                System.Version.TryParse(version, out var local);
+                if (System.Version.TryParse(online.CurrentVersion, out var current) && current > local)
                 {
                     ret = true;
                     if (showMessage)
