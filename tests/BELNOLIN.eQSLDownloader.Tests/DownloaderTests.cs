@@ -1,6 +1,7 @@
 using System.Xml;
 using BELNOLIN.Common;
 using Microsoft.Data.Sqlite;
+using NLog;
 
 namespace BELNOLIN.eQSLDownloader.Tests;
 
@@ -37,7 +38,7 @@ public class DownloaderTests
             Assert.Equal(1L, new SqliteCommand("SELECT COUNT(*) FROM eQSLDownloader", db).ExecuteScalar());
 
             var log = new NLog.Targets.MemoryTarget { Layout = "${message}" };
-            NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(log);
+            LogManager.Setup().LoadConfiguration(c => c.ForLogger().WriteTo(log));
             DBHelper.CheckDatabase(Path.Combine(root, "no such folder", "db"), schema);
             Assert.Contains(log.Logs, l => l.StartsWith("<CheckDatabase>") && l.Contains("unable to open database file"));
         }
