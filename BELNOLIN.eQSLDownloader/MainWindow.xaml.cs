@@ -52,9 +52,9 @@ namespace BELNOLIN.eQSLDownloader
             // settings dialog modally.
             if (string.IsNullOrEmpty(connector.UserName) | string.IsNullOrEmpty(connector.Password) | string.IsNullOrEmpty(connector.DownloadPath) | string.IsNullOrEmpty(connector.DatabasePath))
             {
-                Window satinPlan = new frmSettings(connector);
-                satinPlan.Owner = this;
-                satinPlan.ShowDialog();
+                Window settingsWindow = new frmSettings(connector);
+                settingsWindow.Owner = this;
+                settingsWindow.ShowDialog();
                 edtPassword.Password = connector.Password;
             }
         }
@@ -131,9 +131,9 @@ namespace BELNOLIN.eQSLDownloader
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
-            Window satinPlan = new frmSettings(connector);
-            satinPlan.Owner = this;
-            satinPlan.ShowDialog();
+            Window settingsWindow = new frmSettings(connector);
+            settingsWindow.Owner = this;
+            settingsWindow.ShowDialog();
             edtPassword.Password = connector.Password;
         }
 
