@@ -52,7 +52,7 @@ public partial class frmAbout : MetroWindow
         credits.ShowDialog();
     }
 
-    private void btnDonate_Click_1(object sender, RoutedEventArgs e)
+    private void btnDonate_Click(object sender, RoutedEventArgs e)
     {
         ProcessStartInfo psi = new ProcessStartInfo("https://www.hamtools.example/donate/");
         psi.UseShellExecute = true;
