@@ -38,7 +38,7 @@ namespace BELNOLIN.eQSLDownloader
 
             // The grid is read-only and the list is never changed afterwards, so a plain List
             // without change notification is enough.
-            dgUsers.ItemsSource = list;
+            dgResources.ItemsSource = list;
         }
 
         /// <summary>
