@@ -101,7 +101,7 @@ namespace BELNOLIN.eQSLDownloader
                         break;
                     case enmStatus.DOWNLOADING:
                         STATUSIMAGE = @"\Resources\settings.ico";
-                        break; ;
+                        break;
                     case enmStatus.WAITING:
                         STATUSIMAGE = @"\Resources\time.ico";
                         break;
