@@ -30,8 +30,7 @@ namespace BELNOLIN.Common
                 requestObj.Headers["Authorization"] = "Basic " + Convert.ToBase64String(System.Text.Encoding.Default.GetBytes("API_USER:API_PASSWORD"));
                 logger.Trace("requestObj created: URI:{0}", requestObj.RequestUri);
 
-                HttpWebResponse responseObj = null;
-                responseObj = (HttpWebResponse)requestObj.GetResponse();
+                HttpWebResponse responseObj = (HttpWebResponse)requestObj.GetResponse();
 
                 string responseStr = null;
                 using (Stream stream = responseObj.GetResponseStream())
@@ -47,19 +46,18 @@ namespace BELNOLIN.Common
                 JObject json = JObject.Parse(responseStr);
                 if (json.Count > 0)
                 {
-                    JObject itemList = json;
-                    foreach (JProperty item in itemList.Children())
+                    foreach (JProperty item in json.Children())
                     {
                         switch (item.Name)
                         {
                             case "SoftwarePackage":
-                                online.SoftwarePackage = itemList["SoftwarePackage"].Value<string>();
+                                online.SoftwarePackage = json["SoftwarePackage"].Value<string>();
                                 break;
                             case "CurrentVersion":
-                                online.CurrentVersion = itemList["CurrentVersion"].Value<string>();
+                                online.CurrentVersion = json["CurrentVersion"].Value<string>();
                                 break;
                             case "ReleaseDate":
-                                online.ReleaseDate = itemList["ReleaseDate"].Value<string>();
+                                online.ReleaseDate = json["ReleaseDate"].Value<string>();
                                 break;
                         }
                     }
