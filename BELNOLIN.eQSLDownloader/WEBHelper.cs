@@ -201,16 +201,16 @@ public class WEBHelper
         }
 
         // Error detection
-        var lower = response.IndexOf("<h3>", StringComparison.OrdinalIgnoreCase);
-        var lower2 = response.IndexOf("</h3>", StringComparison.OrdinalIgnoreCase);
+        var h3Start = response.IndexOf("<h3>", StringComparison.OrdinalIgnoreCase);
+        var h3End = response.IndexOf("</h3>", StringComparison.OrdinalIgnoreCase);
 
         // Requires the closing tag to come after the opening one. Otherwise the length passed to
         // Substring would be negative.
-        if (lower >= 0 && lower2 > lower)
+        if (h3Start >= 0 && h3End > h3Start)
         {
             // Skips the four characters of "<h3>" and keeps only the text up to the first "</h3>",
             // which is the service's error message.
-            var error = response.Substring(lower + 4, lower2 - (lower + 4)).Trim();
+            var error = response.Substring(h3Start + 4, h3End - (h3Start + 4)).Trim();
 
             logger.Warn("eQSL returned error -> {0}", error);
 
