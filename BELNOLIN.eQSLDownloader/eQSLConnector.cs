@@ -149,9 +149,9 @@ namespace BELNOLIN.eQSLDownloader
             using var connection = new SqliteConnection(@"Data Source=" + databasePath + dbName);
             connection.Open();
 
-            using var cmd2 = new SqliteCommand();
-            cmd2.Connection = connection;
-            cmd2.ExecuteNonQuery();
+            using var cmd = new SqliteCommand();
+            cmd.Connection = connection;
+            cmd.ExecuteNonQuery();
 
             int counter = 1;
             // Counts only selected QSOs.
@@ -164,7 +164,7 @@ namespace BELNOLIN.eQSLDownloader
                 {
                     // The same command is reused for every insert. Without clearing, AddWithValue
                     // would add a second set of parameters with the same names.
-                    cmd2.Parameters.Clear();
+                    cmd.Parameters.Clear();
                     qso.STATUS = QSO.enmStatus.DOWNLOADING;
                     logger.Trace("<DownloadQSLs> Calling GeteQSL Procedure. Parameters: CALL -> {0}, BAND -> {1}, MODE -> {2}, QSO_DATE -> {3}, TIME_ON -> {4}",
                         qso.CALL, qso.BAND, qso.MODE, qso.DATE, qso.TIME);
@@ -174,20 +174,20 @@ namespace BELNOLIN.eQSLDownloader
                     bool downloaded = await GeteQSL(qso.CALL, qso.BAND, qso.MODE, qso.DATE, qso.TIME, counter, totalCounter);
                     if (downloaded)
                     {
-                        cmd2.CommandText = @"INSERT INTO eQSLDownloader (CALL, DATE, TIME, MODE, BAND, RST, QSLMESSAGE, DOWNLOAD_TIME) VALUES (@CALL, @DATE, @TIME, @MODE, @BAND, @RST, @QSLMESSAGE, @DOWNLOADTIME)";
-                        cmd2.Parameters.AddWithValue("@CALL", qso.CALL);
-                        cmd2.Parameters.AddWithValue("@DATE", qso.DATE);
-                        cmd2.Parameters.AddWithValue("@TIME", qso.TIME);
-                        cmd2.Parameters.AddWithValue("@MODE", qso.MODE);
-                        cmd2.Parameters.AddWithValue("@BAND", qso.BAND);
-                        cmd2.Parameters.AddWithValue("@RST", qso.RST);
+                        cmd.CommandText = @"INSERT INTO eQSLDownloader (CALL, DATE, TIME, MODE, BAND, RST, QSLMESSAGE, DOWNLOAD_TIME) VALUES (@CALL, @DATE, @TIME, @MODE, @BAND, @RST, @QSLMESSAGE, @DOWNLOADTIME)";
+                        cmd.Parameters.AddWithValue("@CALL", qso.CALL);
+                        cmd.Parameters.AddWithValue("@DATE", qso.DATE);
+                        cmd.Parameters.AddWithValue("@TIME", qso.TIME);
+                        cmd.Parameters.AddWithValue("@MODE", qso.MODE);
+                        cmd.Parameters.AddWithValue("@BAND", qso.BAND);
+                        cmd.Parameters.AddWithValue("@RST", qso.RST);
                         // A null parameter value is not accepted by the provider, so a missing message
                         // is stored as DBNull.
-                        cmd2.Parameters.AddWithValue("@QSLMESSAGE", (object)qso.QSLMESSAGE ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@QSLMESSAGE", (object)qso.QSLMESSAGE ?? DBNull.Value);
                         // Stored as text in the current culture's format. ParseADIFToList reads it
                         // back only as a string for display.
-                        cmd2.Parameters.AddWithValue("@DOWNLOADTIME", DateTime.Now.ToString());
-                        cmd2.ExecuteNonQuery();
+                        cmd.Parameters.AddWithValue("@DOWNLOADTIME", DateTime.Now.ToString());
+                        cmd.ExecuteNonQuery();
                     }
 
                     counter++;
@@ -444,24 +444,21 @@ namespace BELNOLIN.eQSLDownloader
             );
 
             // get the image URL returned by eQSL
-            var resultPartial = await WEBHelper.GeteQSLURLAsync(url);
+            var fullImageUrl = await WEBHelper.GeteQSLURLAsync(url);
             // The reply is used as the complete image address.
-            if (resultPartial.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
+            if (fullImageUrl.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
             {
-                logger.Error("Error retrieving eQSL -> {0}", resultPartial);
+                logger.Error("Error retrieving eQSL -> {0}", fullImageUrl);
                 return false;
             }
-
-            string fullImageUrl = resultPartial;
 
             // -- prepare filename & path --
             var safeCall = call.Replace("/", "_");
             // include username to avoid collisions between different user files
-            var hourMinSafe = $"{hour}{minute}";
             // User "U", call "X1Y/P", band "20M", mode "FT8", date "20240305", time "1430" gives
             // "U_X1Y_P_20M_FT8_20240305_1430.jpg". Fetching the same QSO again overwrites that
             // file.
-            var filename = $"{UserName}_{safeCall}_{band}_{mode}_{dateYYYYMMDD.Replace("/", "")}_{hourMinSafe}.jpg";
+            var filename = $"{UserName}_{safeCall}_{band}_{mode}_{dateYYYYMMDD.Replace("/", "")}_{hour}{minute}.jpg";
 
             var fullPath = Path.Combine(DownloadPath, filename);
 
